@@ -1,0 +1,10 @@
+using System.Windows;
+using System.Windows.Controls.Primitives;
+
+namespace PdfiumLiteWPFExtensions
+{
+	/// <summary>
+	/// Handler signature for link click events.
+	/// </summary>
+	public delegate void LinkClickedEventHandler(object sender, LinkClickedEventArgs e);
+}

@@ -1,0 +1,10 @@
+using System.Windows;
+using System.Windows.Controls.Primitives;
+
+namespace PdfiumLiteWPFExtensions
+{
+	/// <summary>
+	/// Handler signature for the ViewportPrepared routed event.
+	/// </summary>
+	public delegate void ViewportPreparedHandler(object sender, ViewportPreparedEventArgs e);
+}
