@@ -30,6 +30,22 @@ namespace PdfiumLiteWPFExtensions
             AddHandler(PdfPageLinkControl.LinkClickedEvent, new LinkClickedEventHandler(LinkClickedHandler));
         }
 
+        /// <summary>
+        /// A link to a page of this document brings that page into view; any other link goes on
+        /// bubbling to the application.
+        /// </summary>
+        private void LinkClickedHandler(object sender, LinkClickedEventArgs e)
+        {
+            var destination = e.Link.Destination;
+            if (destination == null) return;
+
+            var pagesControl = FindVisualParent<PdfPagesControl>(this);
+            if (pagesControl == null) return;
+
+            pagesControl.BringItemIntoView(destination.PageIndex);
+            e.Handled = true;
+        }
+
 
         #region Children
 
@@ -315,9 +331,8 @@ namespace PdfiumLiteWPFExtensions
                         }
                     });
 
-                    var imgRect = new Rect(0, 0, bitmapSource.Width, bitmapSource.Height);
-                    // The section is placed at visibleRect, but the border uses the section's own
-                    // size from (0,0).
+                    var imgRect = new Rect(0, 0, RenderSize.Width, RenderSize.Height);
+                    // The section is placed at visibleRect, and the border frames the whole page.
                     drawingContext.DrawImage(bitmapSource, visibleRect);
                     drawingContext.DrawRectangle(null, new Pen(PageBorderBrush, PageBorderThickness), imgRect);
                 }
@@ -357,8 +372,8 @@ namespace PdfiumLiteWPFExtensions
         }
 
         /// <summary>
-        /// Client coordinates are truncated to whole pixels before conversion, so precision is at
-        /// most one pixel.
+        /// Client DIPs are converted to whole device pixels, the unit of the size arguments, so
+        /// precision is at most one pixel.
         /// </summary>
         public Point TranslateToPage(Point clientPoint)
         {
@@ -369,7 +384,9 @@ namespace PdfiumLiteWPFExtensions
             (double x, double y) = Page.TranslateToPage(0, 0,
                 Utility.Convert.DipToPixel(w, dpi.dpix),
                 Utility.Convert.DipToPixel(h, dpi.dpiy),
-                PdfPageOrientation.Normal, (int)clientPoint.X, (int)clientPoint.Y);
+                PdfPageOrientation.Normal,
+                Utility.Convert.DipToPixel(clientPoint.X, dpi.dpix),
+                Utility.Convert.DipToPixel(clientPoint.Y, dpi.dpiy));
 
             return new Point(x, y);
         }

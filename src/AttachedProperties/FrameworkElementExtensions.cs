@@ -10,7 +10,7 @@ namespace PdfiumLiteWPFExtensions.AttachedProperties
 		/// <inheritdoc/>
 		public static Rect GetVisibleRect(DependencyObject obj) => (Rect)obj.GetValue(VisibleRectProperty);
 		/// <inheritdoc/>
-		public static void SetVisibleRect(DependencyObject obj, Rect value) => obj.SetValue(VisibleRectProperty, value);
+		public static void SetVisibleRect(this DependencyObject obj, Rect value) => obj.SetValue(VisibleRectProperty, value);
 		/// <inheritdoc/>
 		public static readonly DependencyProperty VisibleRectProperty = DependencyProperty.RegisterAttached("VisibleRect", typeof(Rect), typeof(FrameworkElementExtensions), new FrameworkPropertyMetadata(Rect.Empty, FrameworkPropertyMetadataOptions.Inherits));
 	}

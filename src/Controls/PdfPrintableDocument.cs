@@ -83,9 +83,9 @@ namespace PdfiumLiteWPFExtensions.Controls
 				_page.Arrange(new Rect(_page.DesiredSize));
 
 				var (dpiX, dpiY) = Utility.VisualTreeUtils.GetDPI();
-				// Sized from the layout result and rendered at the system DPI, so the bitmap gets
-				// denser as the DPI rises.
-				var rtb = new RenderTargetBitmap((int)_page.ActualWidth, (int)_page.ActualHeight, dpiX, dpiY, PixelFormats.Pbgra32);
+				// Sized in pixels from the layout result at the system DPI, so the bitmap covers the
+				// whole page and gets denser as the DPI rises.
+				var rtb = new RenderTargetBitmap(Utility.Convert.DipToPixel(_page.ActualWidth, dpiX), Utility.Convert.DipToPixel(_page.ActualHeight, dpiY), dpiX, dpiY, PixelFormats.Pbgra32);
 				rtb.Render(_page);
 
 				_image.Source = rtb;

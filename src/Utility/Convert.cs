@@ -19,7 +19,7 @@ namespace PdfiumLiteWPFExtensions.Utility
 		/// truncates to a whole number.
 		/// </summary>
 		public static double PointToDip(double pt) => PointToPixel(pt, 96);
-		public static (double dipX, double dipY) PointsToDips(double x, double y) => PointsToPixels(x, y, 96, 96);
+		public static (double width, double height) PointsToDips(double x, double y) => PointsToPixels(x, y, 96, 96);
 
 		/// <summary>
 		/// Inverse of PointToDip, truncated: 100 DIP gives 75 pt, and 1 DIP gives 0.

@@ -17,7 +17,7 @@ namespace PdfiumLiteWPFExtensions.Utility
 		/// <summary>
 		/// Caches the system DPI and measures it again only after display settings change.
 		/// </summary>
-		public static (double x, double y) GetDPI()
+		public static (double dpix, double dpiy) GetDPI()
 		{
 			if((_currentDPI.x == _invalidDPI.x) || (_currentDPI.y == _invalidDPI.y))
 			{
