@@ -86,7 +86,7 @@ namespace PdfiumLiteWPFExtensions.Tests
             manager.ReleaseAllSections(200);
 
             Assert.Throws<InvalidOperationException>(() => old.Offset);
-            Assert.Equal((0, 200), (manager.Alloc(200).Offset, 200));
+            Assert.Equal(0, manager.Alloc(200).Offset);
             Assert.Throws<InsufficientMemoryException>(() => manager.Alloc(1));
         }
 
