@@ -206,8 +206,9 @@ namespace PdfiumLite
             // Worked out when first asked, so links that lead to each other do not recurse.
             _destination = new Lazy<PdfDestination>(() =>
             {
-                var dest = FPDFLink_GetDest(document.Handle, handle);
-                if (dest == IntPtr.Zero && actionType == PDFACTION_GOTO) dest = FPDFAction_GetDest(document.Handle, action);
+                // Only the link's own /Dest or a GoTo action; pdfium would also hand back a GoToR's /D, a page of another file.
+                var dest = action == IntPtr.Zero ? FPDFLink_GetDest(document.Handle, handle)
+                    : actionType == PDFACTION_GOTO ? FPDFAction_GetDest(document.Handle, action) : IntPtr.Zero;
                 if (dest == IntPtr.Zero) return null;
                 var pageIndex = FPDFDest_GetDestPageIndex(document.Handle, dest);
                 return pageIndex < 0 ? null : new PdfDestination(document, pageIndex, dest);
