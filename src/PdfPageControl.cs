@@ -67,6 +67,7 @@ namespace PdfiumLiteWPFExtensions
             var self = (PdfPageControl)d;
 
             var page = (PdfPage)e.NewValue;
+            self.Page = page;
 
             // Old link overlays are removed before new ones are built, so links from the previous
             // page never remain.
@@ -104,7 +105,10 @@ namespace PdfiumLiteWPFExtensions
 
         #region Children parser
 
-        private PdfPage Page => (PdfPage)DataContext;
+        /// <summary>
+        /// The last PdfPage or null set as DataContext; other values leave it as it is.
+        /// </summary>
+        private PdfPage Page { get; set; }
 
         private void ParsePageToChildren()
         {
@@ -202,6 +206,13 @@ namespace PdfiumLiteWPFExtensions
         /// </summary>
         protected override Size MeasureOverride(Size availableSize)
         {
+            // Without a page there is nothing to scale or render.
+            if (PageSizeDip.Width == 0 || PageSizeDip.Height == 0)
+            {
+                _zoomFactor = 0;
+                return new Size(0, 0);
+            }
+
             Size newSize;
             if (!double.IsPositiveInfinity(availableSize.Width) && double.IsPositiveInfinity(availableSize.Height))
             {

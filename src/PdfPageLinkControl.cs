@@ -69,9 +69,9 @@ namespace PdfiumLiteWPFExtensions
         {
             var self = (PdfPageLinkControl)d;
 
-            // Reads the new link's bounds before the type check, so a DataContext that is not a
-            // PdfLink fails on this cast rather than at the ArgumentException below.
-            self._linkPdfPageBounds = ((PdfPageElement)self.Link).BoundsInPageCoord;
+            // A null DataContext leaves empty bounds, and a value that is not a PdfLink reaches
+            // the ArgumentException below.
+            self._linkPdfPageBounds = (e.NewValue as PdfPageElement)?.BoundsInPageCoord ?? default;
 
             if (e.NewValue != null && !(e.NewValue is PdfLink))
             {

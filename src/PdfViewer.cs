@@ -232,6 +232,7 @@ namespace PdfiumLiteWPFExtensions
         {
             var viewer = (PdfViewer)d;
             viewer._pagesControl.ZoomMode = (PageViewerZoomMode)e.NewValue;
+            viewer.RaiseEvent(new RoutedEventArgs(PdfPagesControl.ZoomModeChangedEvent, viewer));
         }
 
         #endregion Properties
@@ -282,6 +283,7 @@ namespace PdfiumLiteWPFExtensions
         {
             var viewer = (PdfViewer)d;
             viewer._pagesControl.CustomZoomFactor = (double)e.NewValue;
+            viewer.RaiseEvent(new RoutedEventArgs(PdfPagesControl.CustomZoomFactorChangedEvent, viewer));
         }
 
         #endregion Properties

@@ -410,8 +410,10 @@ namespace PdfiumLiteWPFExtensions
         private void MeasureChild(ContentPresenter child, double zoomFactor, bool invalidateMeasure)
         {
             var originalSize = GetPageSizeGetterOrThrowException().GetSize(child.DataContext);
-            // Unrotated page size times zoom; for example, 600x800 at 1.5 gives 900x1200.
+            // Page size times zoom, turned with the page; for example, 600x800 at 1.5 gives
+            // 900x1200, or 1200x900 at a quarter turn, the size of the slot it is arranged in.
             var newSize = new Size(originalSize.Width * zoomFactor, originalSize.Height * zoomFactor);
+            ApplyOrientation(PageOrientation, ref newSize);
 
             switch (PageOrientation)
             {

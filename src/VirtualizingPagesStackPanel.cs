@@ -204,6 +204,17 @@ namespace PdfiumLiteWPFExtensions
                 // Converts the visible part into page-local coordinates, so (0,0) is the page's
                 // top-left corner.
                 if (!itemVisibleRect.IsEmpty) itemVisibleRect.Offset(-pageRect.Left, -pageRect.Top);
+                if (!itemVisibleRect.IsEmpty)
+                {
+                    // A turned page draws in its own unturned coordinates, so the part is turned
+                    // back through the page's LayoutTransform, as laid out from its bounds.
+                    var layoutTransform = ((FrameworkElement)pageElement).LayoutTransform;
+                    var pageSize = pageRect.Size;
+                    ApplyOrientation(this.PageOrientation, ref pageSize);
+                    var turnedPageBounds = layoutTransform.TransformBounds(new Rect(pageSize));
+                    itemVisibleRect.Offset(turnedPageBounds.Left, turnedPageBounds.Top);
+                    itemVisibleRect = layoutTransform.Inverse.TransformBounds(itemVisibleRect);
+                }
                 //update Page's visible rectangle
                 pageElement.SetVisibleRect(itemVisibleRect);
                 // Pages narrower than the panel are centred, and wider ones start at 0 so
@@ -229,14 +240,14 @@ namespace PdfiumLiteWPFExtensions
             base.OnItemsChanged(sender, args);
             switch (args.Action)
             {
+                case System.Collections.Specialized.NotifyCollectionChangedAction.Add:
                 case System.Collections.Specialized.NotifyCollectionChangedAction.Remove:
                 case System.Collections.Specialized.NotifyCollectionChangedAction.Replace:
                 case System.Collections.Specialized.NotifyCollectionChangedAction.Move:
                 case System.Collections.Specialized.NotifyCollectionChangedAction.Reset:
                     {
-                        // Removals and replacements can change the largest page size that the fit
-                        // zooms use. Add is not listed here, so an added larger page leaves the
-                        // cached size in use.
+                        // Additions, removals and replacements can change the largest page size
+                        // that the fit zooms use.
                         this.InvalidatePagesSizeInfo();
                         if (args.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
                         {
@@ -286,6 +297,7 @@ namespace PdfiumLiteWPFExtensions
                     }
                 }
                 _pagesSizeInfo = new PagesSizeInfo(maxWidth, maxHeight);
+                _pagesSizeInfo.ApplyOrientation(this.PageOrientation);
             }
             return _pagesSizeInfo;
         }
