@@ -203,9 +203,9 @@ namespace PdfiumLiteWPFExtensions
                 var itemVisibleRect = Rect.Intersect(pageRect, location);
                 // Converts the visible part into page-local coordinates, so (0,0) is the page's
                 // top-left corner.
-                if (!itemVisibleRect.IsEmpty) itemVisibleRect.Offset(-pageRect.Left, -pageRect.Top);
                 if (!itemVisibleRect.IsEmpty)
                 {
+                    itemVisibleRect.Offset(-pageRect.Left, -pageRect.Top);
                     // A turned page draws in its own unturned coordinates, so the part is turned
                     // back through the page's LayoutTransform, as laid out from its bounds.
                     var layoutTransform = ((FrameworkElement)pageElement).LayoutTransform;
