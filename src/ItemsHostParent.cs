@@ -6,19 +6,19 @@ namespace PdfiumLiteWPFExtensions
     /// <summary>
     /// Reports a visual child that was added or removed; either one may be null.
     /// </summary>
-    public class ChildenChangedEventArgs : RoutedEventArgs
+    public class ChildrenChangedEventArgs : RoutedEventArgs
     {
-        public ChildenChangedEventArgs(DependencyObject visualAdded, DependencyObject visualRemoved)
+        public ChildrenChangedEventArgs(DependencyObject visualAdded, DependencyObject visualRemoved)
             : this(null, null, visualAdded, visualRemoved)
         {
         }
 
-        public ChildenChangedEventArgs(RoutedEvent routedEvent, DependencyObject visualAdded, DependencyObject visualRemoved)
+        public ChildrenChangedEventArgs(RoutedEvent routedEvent, DependencyObject visualAdded, DependencyObject visualRemoved)
             : this(routedEvent, null, visualAdded, visualRemoved)
         {
         }
 
-        public ChildenChangedEventArgs(RoutedEvent routedEvent, object source, DependencyObject visualAdded, DependencyObject visualRemoved)
+        public ChildrenChangedEventArgs(RoutedEvent routedEvent, object source, DependencyObject visualAdded, DependencyObject visualRemoved)
             : base(routedEvent, source)
         {
             VisualAdded = visualAdded;
@@ -30,23 +30,23 @@ namespace PdfiumLiteWPFExtensions
     }
 
     /// <summary>
-    /// ItemsPresenter that raises a bubbling ChildenChanged event every time its visual children
+    /// ItemsPresenter that raises a bubbling ChildrenChanged event every time its visual children
     /// change, so ancestors can track the item host without walking the tree.
     /// </summary>
     public class ItemsHostParent : ItemsPresenter
     {
-        public static RoutedEvent ChildenChangedEvent =
-            EventManager.RegisterRoutedEvent("ChildenChanged", RoutingStrategy.Bubble,
-                typeof(ChildenChangedEventHandler), typeof(ItemsHostParent));
-        public event ChildenChangedEventHandler ChildenChanged
+        public static RoutedEvent ChildrenChangedEvent =
+            EventManager.RegisterRoutedEvent("ChildrenChanged", RoutingStrategy.Bubble,
+                typeof(ChildrenChangedEventHandler), typeof(ItemsHostParent));
+        public event ChildrenChangedEventHandler ChildrenChanged
         {
-            add => AddHandler(ChildenChangedEvent, value);
-            remove => RemoveHandler(ChildenChangedEvent, value);
+            add => AddHandler(ChildrenChangedEvent, value);
+            remove => RemoveHandler(ChildrenChangedEvent, value);
         }
 
-        protected virtual void OnChildenChangedChanged(DependencyObject visualAdded, DependencyObject visualRemoved)
+        protected virtual void OnChildrenChanged(DependencyObject visualAdded, DependencyObject visualRemoved)
         {
-                RaiseEvent(new ChildenChangedEventArgs(ChildenChangedEvent, this, visualAdded, visualRemoved));
+                RaiseEvent(new ChildrenChangedEventArgs(ChildrenChangedEvent, this, visualAdded, visualRemoved));
         }
 
         protected override void OnVisualChildrenChanged(DependencyObject visualAdded, DependencyObject visualRemoved)
@@ -54,7 +54,7 @@ namespace PdfiumLiteWPFExtensions
             // The base runs first so the tree is already updated when handlers see the event.
             base.OnVisualChildrenChanged(visualAdded, visualRemoved);            
 
-            OnChildenChangedChanged(visualAdded, visualRemoved);
+            OnChildrenChanged(visualAdded, visualRemoved);
         }
     }
 }

@@ -7,10 +7,10 @@ using PdfiumLiteWPFExtensions.Utility;
 
 namespace PdfiumLiteWPFExtensions
 {
-    [TemplatePart(Name = PART_ItemsPresenter, Type = typeof(ItemsHostParent))]
+    [TemplatePart(Name = PART_ItemsHostParent, Type = typeof(ItemsHostParent))]
     public class PdfPagesControl : ItemsControl
     {
-        private const string PART_ItemsPresenter = "PART_ItemsHostParent";
+        private const string PART_ItemsHostParent = "PART_ItemsHostParent";
 
         VirtualizingPagesPanel _panel;
         public static readonly DependencyProperty PageSizeGetterProperty =
@@ -134,8 +134,8 @@ namespace PdfiumLiteWPFExtensions
 
             // The template must contain an ItemsHostParent named PART_ItemsHostParent; if it is
             // absent, FindName returns null and the subscription below throws.
-            var itemsHostHost = (ItemsHostParent)Template.FindName(PART_ItemsPresenter, this);
-            itemsHostHost.ChildenChanged += ItemsHostParent_ChildenChanged;
+            var itemsHostParent = (ItemsHostParent)Template.FindName(PART_ItemsHostParent, this);
+            itemsHostParent.ChildrenChanged += ItemsHostParent_ChildrenChanged;
         }
 
         /// <summary>
@@ -143,7 +143,7 @@ namespace PdfiumLiteWPFExtensions
         /// clears Panel, and more than one is rejected, because the panel's page-index and zoom
         /// events are forwarded from a single instance.
         /// </summary>
-        private void ItemsHostParent_ChildenChanged(object sender, ChildenChangedEventArgs e)
+        private void ItemsHostParent_ChildrenChanged(object sender, ChildrenChangedEventArgs e)
         {
             ItemsHostParent itemsHostParent = (ItemsHostParent)sender;
 
