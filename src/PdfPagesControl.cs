@@ -31,7 +31,7 @@ namespace PdfiumLiteWPFExtensions
 
         public static readonly DependencyProperty PageBorderThicknessProperty =
             DependencyProperty.Register(nameof(PageBorderThickness), typeof(double), typeof(PdfPagesControl),
-                new FrameworkPropertyMetadata((double)1));
+                new FrameworkPropertyMetadata(1.0));
 
 
         public static readonly DependencyProperty PageBorderBrushProperty =
@@ -82,7 +82,7 @@ namespace PdfiumLiteWPFExtensions
         /// </summary>
         private static readonly DependencyPropertyKey ActualZoomFactorPropertyKey =
             DependencyProperty.RegisterReadOnly("ActualZoomFactor", typeof(double), typeof(PdfPagesControl),
-                new PropertyMetadata(((double)1), ActualZoomFactorPropertyChanged));
+                new PropertyMetadata(1.0, ActualZoomFactorPropertyChanged));
 
 
         public static readonly DependencyProperty ActualZoomFactorProperty =
@@ -120,12 +120,12 @@ namespace PdfiumLiteWPFExtensions
         private static void ExecutedRoutedEventHandler(object target, ExecutedRoutedEventArgs args)
         {
             // The handlers are registered for PdfPagesControl, so the target is always this type.
-            PdfPagesControl ppc = (PdfPagesControl)target;
+            var pagesControl = (PdfPagesControl)target;
 
             if (args.Command == NavigationCommands.IncreaseZoom)
-                ppc.OnIncreaseZoomCommand();
+                pagesControl.OnIncreaseZoomCommand();
             else if (args.Command == NavigationCommands.DecreaseZoom)
-                ppc.OnDecreaseZoomCommand();
+                pagesControl.OnDecreaseZoomCommand();
         }
 
         public override void OnApplyTemplate()
@@ -299,22 +299,21 @@ namespace PdfiumLiteWPFExtensions
 
         private static object CoerceMinCustomZoomFactorValue(DependencyObject d, object baseValue)
         {
-            PdfPagesControl pv = (PdfPagesControl)d;
-            double inverValue = (double)baseValue;
+            var pagesControl = (PdfPagesControl)d;
             // Clamped from below by the 0.05 default and from above by the current maximum, so the
             // minimum can never exceed MaxCustomZoomFactor. For example, 0.01 becomes 0.05, and
             // 200 with a maximum of 100 becomes 100.
-            return Math.Min(pv.MaxCustomZoomFactor, Math.Max(_defaultMinCustomZoomFactor, inverValue));
+            return Math.Min(pagesControl.MaxCustomZoomFactor, Math.Max(_defaultMinCustomZoomFactor, (double)baseValue));
         }
 
         private static void MinCustomZoomFactorPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            PdfPagesControl pv = (PdfPagesControl)d;
+            var pagesControl = (PdfPagesControl)d;
             // When the minimum changes, the maximum and the custom factor are recoerced so their
             // effective values follow the new bound. The coerce callbacks read each other's
             // current values, so both limits have to be revisited.
-            pv.CoerceValue(PdfPagesControl.MaxCustomZoomFactorProperty);
-            pv.CoerceValue(PdfPagesControl.CustomZoomFactorProperty);
+            pagesControl.CoerceValue(PdfPagesControl.MaxCustomZoomFactorProperty);
+            pagesControl.CoerceValue(PdfPagesControl.CustomZoomFactorProperty);
         }
 
         #endregion MinZoomFactor
@@ -329,25 +328,24 @@ namespace PdfiumLiteWPFExtensions
 
         private static object CoerceMaxCustomZoomFactorValue(DependencyObject d, object baseValue)
         {
-            PdfPagesControl pv = (PdfPagesControl)d;
-            double inverValue = (double)baseValue;
+            var pagesControl = (PdfPagesControl)d;
             // Mirror of the minimum rule: capped at 100 and never below the current
             // MinCustomZoomFactor, so the pair always keeps Min <= Max.
-            return Math.Max(pv.MinCustomZoomFactor, Math.Min(_defaultMaxCustomZoomFactor, inverValue));
+            return Math.Max(pagesControl.MinCustomZoomFactor, Math.Min(_defaultMaxCustomZoomFactor, (double)baseValue));
         }
 
         private static void MaxCustomZoomFactorPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            PdfPagesControl pv = (PdfPagesControl)d;
+            var pagesControl = (PdfPagesControl)d;
             // Same as the minimum handler: the opposite bound and the custom factor are
             // re-evaluated against the new maximum.
-            pv.CoerceValue(PdfPagesControl.MinCustomZoomFactorProperty);
-            pv.CoerceValue(PdfPagesControl.CustomZoomFactorProperty);
+            pagesControl.CoerceValue(PdfPagesControl.MinCustomZoomFactorProperty);
+            pagesControl.CoerceValue(PdfPagesControl.CustomZoomFactorProperty);
         }
 
         #endregion MaxZoomFactor
 
-        #region CustomZoomFactorZoomFactor
+        #region CustomZoomFactor
 
         public double CustomZoomFactor
         {
@@ -357,10 +355,10 @@ namespace PdfiumLiteWPFExtensions
 
         private static object CoerceCustomZoomFactorValue(DependencyObject d, object baseValue)
         {
-            PdfPagesControl pv = (PdfPagesControl)d;
+            var pagesControl = (PdfPagesControl)d;
             // Keeps CustomZoomFactor within [MinCustomZoomFactor, MaxCustomZoomFactor]; repeated
             // zoom steps therefore stop at the limits instead of growing without bound.
-            return Math.Max(pv.MinCustomZoomFactor, Math.Min((double)baseValue, pv.MaxCustomZoomFactor));
+            return Math.Max(pagesControl.MinCustomZoomFactor, Math.Min((double)baseValue, pagesControl.MaxCustomZoomFactor));
         }
 
         private static void CustomZoomFactorPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -378,7 +376,7 @@ namespace PdfiumLiteWPFExtensions
             RaiseEvent(new RoutedEventArgs(CustomZoomFactorChangedEvent, this));
         }
 
-        #endregion CustomZoomFactorZoomFactor
+        #endregion CustomZoomFactor
 
         #region ActualZoomFactor
 
@@ -438,14 +436,14 @@ namespace PdfiumLiteWPFExtensions
 
         #endregion MouseWheel
 
-        private void OnIncDecZoomCoomand(double zoomFactor)
+        private void OnIncDecZoomCommand(double zoomFactor)
         {
             // Scales from ActualZoomFactor when not in Custom mode, so the step starts from what
             // the user actually sees (for example, a fit-to-width result of 0.8 becomes 1.04 on
             // increase) rather than from a stale custom value. The assignment goes through
             // coercion, so the result is clamped to the Min/Max custom range before ZoomMode
             // switches.
-            CustomZoomFactor = ((int)ZoomMode != (int)PageViewerZoomMode.Custom) ? ActualZoomFactor * zoomFactor : CustomZoomFactor * zoomFactor;
+            CustomZoomFactor = (ZoomMode != PageViewerZoomMode.Custom) ? ActualZoomFactor * zoomFactor : CustomZoomFactor * zoomFactor;
             // ZoomMode is set after CustomZoomFactor so the ActualZoomFactor read above still
             // reflects the old mode; swapping the two lines would make the step start from the
             // stored custom value instead.
@@ -508,8 +506,7 @@ namespace PdfiumLiteWPFExtensions
         /// </summary>
         public void BringItemIntoView(int itemIndex)
         {
-            ItemsControl ic = (ItemsControl)this;
-            VirtualizingPanel panel = (VirtualizingPanel)VisualTreeUtils.FindItemsControlPanel(ic);
+            VirtualizingPanel panel = (VirtualizingPanel)VisualTreeUtils.FindItemsControlPanel(this);
             panel.BringIndexIntoViewPublic(itemIndex);
         }
 
@@ -520,16 +517,16 @@ namespace PdfiumLiteWPFExtensions
 		/// Defined as the reciprocal of the increase factor, so one increase followed by one
 		/// decrease returns to the starting factor, unless a limit clamped the value in between.
 		/// </summary>
-		const double _mouseWheelZoomDecreaseFactor = 1 / 1.3;
+		const double _mouseWheelZoomDecreaseFactor = 1 / _mouseWheelZoomIncreaseFactor;
 
         protected virtual void OnIncreaseZoomCommand()
         {
-            OnIncDecZoomCoomand(_mouseWheelZoomIncreaseFactor);
+            OnIncDecZoomCommand(_mouseWheelZoomIncreaseFactor);
         }
 
         protected virtual void OnDecreaseZoomCommand()
         {
-            OnIncDecZoomCoomand(_mouseWheelZoomDecreaseFactor);
+            OnIncDecZoomCommand(_mouseWheelZoomDecreaseFactor);
         }
 
 #endregion ZoomFactor
