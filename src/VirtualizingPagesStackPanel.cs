@@ -198,9 +198,9 @@ namespace PdfiumLiteWPFExtensions
                 // Children and VisiblePagesRects are assumed to share indices, so both must come
                 // from the same visible-range pass.
                 var pageRect = this.VisiblePagesRects[virtualizedPageIndex];
-                var location = new System.Windows.Rect(this.HorizontalOffset, this.VerticalOffset, this.ViewportWidth, this.ViewportHeight);
+                var viewportRect = new Rect(this.HorizontalOffset, this.VerticalOffset, this.ViewportWidth, this.ViewportHeight);
 
-                var itemVisibleRect = Rect.Intersect(pageRect, location);
+                var itemVisibleRect = Rect.Intersect(pageRect, viewportRect);
                 // Converts the visible part into page-local coordinates, so (0,0) is the page's
                 // top-left corner.
                 if (!itemVisibleRect.IsEmpty)
@@ -316,27 +316,27 @@ namespace PdfiumLiteWPFExtensions
 
         protected override void UpdateScrollInfo(Size availableSize)
         {
-            var foundIsScrollInfoInvalid = false;
+            var isScrollInfoInvalid = false;
             //ExtentWidth and ExtentHeight
             var allPagesRectsUnion = this.GetAllPagesRectsUnion();
             // Notifies the ScrollViewer only on a real change, to avoid repeated layout
             // invalidation.
             if (!allPagesRectsUnion.IsEmpty && (allPagesRectsUnion.Width != this._extentWidth || allPagesRectsUnion.Height != this._extentHeight))
             {
-                var valueToBeUsed = allPagesRectsUnion.Width;
-                var valueCompareTo = allPagesRectsUnion.Height;
+                var extentWidth = allPagesRectsUnion.Width;
+                var extentHeight = allPagesRectsUnion.Height;
                 // Rounds the extent with layout rounding so scrollbars match the pixel-snapped
                 // layout.
                 if (this.UseLayoutRounding)
                 {
-                    valueToBeUsed = Math.Round(allPagesRectsUnion.Width);
-                    valueCompareTo = Math.Round(allPagesRectsUnion.Height);
+                    extentWidth = Math.Round(allPagesRectsUnion.Width);
+                    extentHeight = Math.Round(allPagesRectsUnion.Height);
                 }
-                if (this._extentWidth != valueToBeUsed || this._extentHeight != valueCompareTo)
+                if (this._extentWidth != extentWidth || this._extentHeight != extentHeight)
                 {
-                    this._extentWidth = valueToBeUsed;
-                    this._extentHeight = valueCompareTo;
-                    foundIsScrollInfoInvalid = true;
+                    this._extentWidth = extentWidth;
+                    this._extentHeight = extentHeight;
+                    isScrollInfoInvalid = true;
                 }
             }
             //ViewportWidth and ViewportHeight
@@ -346,9 +346,9 @@ namespace PdfiumLiteWPFExtensions
             {
                 this._viewportWidth = viewportWidthToSet;
                 this._viewportHeight = viewportHeightToSet;
-                foundIsScrollInfoInvalid = true;
+                isScrollInfoInvalid = true;
             }
-            if (foundIsScrollInfoInvalid) this.ScrollOwner?.InvalidateScrollInfo();
+            if (isScrollInfoInvalid) this.ScrollOwner?.InvalidateScrollInfo();
         }
 
         #endregion
@@ -412,13 +412,11 @@ namespace PdfiumLiteWPFExtensions
         public sealed override void MouseWheelUp()
         {
             this.SetVerticalOffset(this.VerticalOffset - SystemParameters.WheelScrollLines * this.VerticalScrollStep);
-            return;
         }
 
         public sealed override void MouseWheelDown()
         {
             this.SetVerticalOffset(this.VerticalOffset + SystemParameters.WheelScrollLines * this.VerticalScrollStep);
-            return;
         }
 
         public sealed override void MouseWheelLeft()
@@ -435,12 +433,12 @@ namespace PdfiumLiteWPFExtensions
 
         public sealed override void PageUp()
         {
-            this.SetVerticalOffset((this.VerticalOffset - this.ViewportHeight));
+            this.SetVerticalOffset(this.VerticalOffset - this.ViewportHeight);
         }
 
         public sealed override void PageDown()
         {
-            this.SetVerticalOffset((this.VerticalOffset + this.ViewportHeight));
+            this.SetVerticalOffset(this.VerticalOffset + this.ViewportHeight);
         }
 
         public sealed override void PageLeft()
@@ -463,7 +461,7 @@ namespace PdfiumLiteWPFExtensions
                 var extentWidthMinusViewportWidth = this.ExtentWidth - this.ViewportWidth;
                 // When extent equals viewport there is no range to scroll, so the ratio is 0
                 // rather than dividing by zero.
-                this._horizontalOffsetRatio = extentWidthMinusViewportWidth != 0 ? offset / (extentWidthMinusViewportWidth) : 0;
+                this._horizontalOffsetRatio = extentWidthMinusViewportWidth != 0 ? offset / extentWidthMinusViewportWidth : 0;
                 this.ScrollOwner?.InvalidateScrollInfo();
                 // Horizontal scrolling only moves the arranged pages; the visible page range does
                 // not change.
