@@ -97,12 +97,12 @@ namespace PdfiumLiteWPFExtensions
             throw new NotSupportedException($"Pixel format {format} is not supported!");
         }
 
-        public static BitmapSource Render(this PdfPage page, double dpiX, double dpiY, double zoomFactor = 1.0, PdfPageOrientation rotate = PdfPageOrientation.Normal, PdfRenderFlags flags = PdfRenderFlags.LCD_TEXT, Brush backgroungBrush = null)
+        public static BitmapSource Render(this PdfPage page, double dpiX, double dpiY, double zoomFactor = 1.0, PdfPageOrientation rotate = PdfPageOrientation.Normal, PdfRenderFlags flags = PdfRenderFlags.LCD_TEXT, Brush backgroundBrush = null)
         {
-            return Render(page, dpiX, dpiY, zoomFactor, rotate, flags, PixelFormats.Bgra32, backgroungBrush);
+            return Render(page, dpiX, dpiY, zoomFactor, rotate, flags, PixelFormats.Bgra32, backgroundBrush);
         }
 
-        public static BitmapSource Render(this PdfPage page, double dpiX, double dpiY, double zoomFactor, PdfPageOrientation rotate, PdfRenderFlags flags, PixelFormat pixelFormat, Brush backgroungBrush = null)
+        public static BitmapSource Render(this PdfPage page, double dpiX, double dpiY, double zoomFactor, PdfPageOrientation rotate, PdfRenderFlags flags, PixelFormat pixelFormat, Brush backgroundBrush = null)
         {
             // Zoom must be positive; a zero or negative value would produce an empty or negative
             // bitmap size.
@@ -112,7 +112,7 @@ namespace PdfiumLiteWPFExtensions
 
             // Only Brushes.Transparent changes the background; any other brush, including null,
             // renders on white.
-            if (backgroungBrush != null && backgroungBrush.Equals(Brushes.Transparent))
+            if (backgroundBrush != null && backgroundBrush.Equals(Brushes.Transparent))
             {
                 backgroundColor = PdfiumLite.Colors.Transparent;
             }            

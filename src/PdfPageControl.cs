@@ -290,12 +290,12 @@ namespace PdfiumLiteWPFExtensions
                 // A rectangle narrower or shorter than one pixel needs no section and is skipped.
                 if (visibleRectPixels.width == 0 || visibleRectPixels.height == 0) return;
                 
-                RenderMemorySection rendSection = null;
+                RenderMemorySection renderSection = null;
                 try
                 {
                     // When the budget is exhausted, a centred warning with a thin frame is drawn
                     // in place of the page, with text size following the zoom.
-                    rendSection = manager.Alloc(visibleRectPixels.width, visibleRectPixels.height);
+                    renderSection = manager.Alloc(visibleRectPixels.width, visibleRectPixels.height);
                 }
                 catch (InsufficientMemoryException)
                 {                    
@@ -311,9 +311,9 @@ namespace PdfiumLiteWPFExtensions
                     drawingContext.DrawRectangle(Brushes.Transparent, new Pen(Brushes.Black, 0.1), new Rect(0, 0, RenderSize.Width, RenderSize.Height));
                     drawingContext.DrawText(formattedText, new Point(left,top));
                 }
-                if (rendSection != null)
+                if (renderSection != null)
                 {
-                    BitmapSource bitmapSource = rendSection.Render(dc =>
+                    BitmapSource bitmapSource = renderSection.Render(dc =>
                     {
                         var rect = new RECT(0, 0, visibleRectPixels.width, visibleRectPixels.height);
 
@@ -360,7 +360,6 @@ namespace PdfiumLiteWPFExtensions
                 var rect = new Rect(0, 0, bitmapSource.Width, bitmapSource.Height);
                 drawingContext.DrawImage(bitmapSource, rect);
                 drawingContext.DrawRectangle(null, new Pen(PageBorderBrush, PageBorderThickness), rect);
-                return;
             }
         }
 

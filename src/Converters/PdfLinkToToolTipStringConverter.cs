@@ -30,9 +30,9 @@ namespace PdfiumLiteWPFExtensions.Converters
             {
                 path = uriAction.Uri;
             }
-            else if (link.Action is PdfiumLite.PdfFilePathAction ffPathAction)
+            else if (link.Action is PdfiumLite.PdfFilePathAction filePathAction)
             {
-                path = ffPathAction.FilePath;
+                path = filePathAction.FilePath;
             }
             return path;
         }

@@ -39,7 +39,7 @@ namespace PdfiumLiteWPFExtensions.RenderMemorySections
             };
             // The offset passed to CreateDIBSection must meet the alignment that GDI requires for
             // a section offset.
-            this._dibSection = SafeNativeMethods.CreateDIBSection(this._memDC, ref info, 0, out var _, this.MemorySection.Handle.DangerousGetHandle(), (uint)this.MemorySection.Offset);
+            this._dibSection = SafeNativeMethods.CreateDIBSection(this._memDC, ref info, 0, out _, this.MemorySection.Handle.DangerousGetHandle(), (uint)this.MemorySection.Offset);
             this._selectedDibSectionDisposable = SafeNativeMethods.SelectObject(this._memDC, this._dibSection);
         }
 

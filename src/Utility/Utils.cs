@@ -8,9 +8,8 @@ namespace PdfiumLiteWPFExtensions.Utility
         public static void Swap<T>(ref T lhs, ref T rhs)
         {
             var lhsValue = lhs;
-            var rhsValue = rhs;
+            lhs = rhs;
             rhs = lhsValue;
-            lhs = rhsValue;
         }
     }
 }
