@@ -1,11 +1,5 @@
 using System;
-using System.IO.MemoryMappedFiles;
-using System.Reflection.Emit;
 using System.Runtime.InteropServices;
-using System.Security.AccessControl;
-using System.Security.Authentication;
-using System.Security.Cryptography.X509Certificates;
-using System.Windows.Controls;
 
 
 namespace PdfiumLiteWPFExtensions.MemorySections

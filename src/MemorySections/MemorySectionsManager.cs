@@ -2,12 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO.MemoryMappedFiles;
 using System.Linq;
-using System.Reflection.Emit;
 using System.Runtime.InteropServices;
-using System.Security.AccessControl;
-using System.Security.Authentication;
-using System.Security.Cryptography.X509Certificates;
-using System.Windows.Controls;
 
 
 namespace PdfiumLiteWPFExtensions.MemorySections
