@@ -9,7 +9,7 @@ namespace PdfiumLiteWPFExtensions.Utility
         /// Registers the command and its gestures once for every instance of the control type, so
         /// call this from a static constructor. Calling it more than once adds duplicate bindings.
         /// </summary>
-        public static void RegisterCommandHandler(System.Type controlType, System.Windows.Input.RoutedCommand command, ExecutedRoutedEventHandler executedRoutedEventHandler, CanExecuteRoutedEventHandler canExecuteRoutedEventHandler, params System.Windows.Input.InputGesture[] inputGestures)
+        public static void RegisterCommandHandler(Type controlType, RoutedCommand command, ExecutedRoutedEventHandler executedRoutedEventHandler, CanExecuteRoutedEventHandler canExecuteRoutedEventHandler, params InputGesture[] inputGestures)
         {
             CommandManager.RegisterClassCommandBinding(controlType, new CommandBinding(command, executedRoutedEventHandler, canExecuteRoutedEventHandler));
             if (inputGestures != null)
