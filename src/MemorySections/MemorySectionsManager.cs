@@ -90,7 +90,7 @@ namespace PdfiumLiteWPFExtensions.MemorySections
         {
             if(!this._sections.Any()) return;
             var currentFreeBlock = new MemoryBlock(s.Offset, s.Size);
-            var tryConnectBlockRight = true;
+            var isUnmerged = true;
             LinkedListNode<MemoryBlock> rhs = null;
             LinkedListNode<MemoryBlock> lhs;
 
@@ -110,19 +110,19 @@ namespace PdfiumLiteWPFExtensions.MemorySections
                 if (lhs.Value.Offset + lhs.Value.Size == currentFreeBlock.Offset)
                 {
                     lhs.Value = new MemoryBlock(lhs.Value.Offset, lhs.Value.Size + currentFreeBlock.Size);
-                    tryConnectBlockRight = false;
+                    isUnmerged = false;
                 }
             }
-            if (rhs != null && tryConnectBlockRight)
+            if (rhs != null && isUnmerged)
             {
                 if (currentFreeBlock.Offset + currentFreeBlock.Size == rhs.Value.Offset)
                 {
                     rhs.Value = new MemoryBlock(currentFreeBlock.Offset, rhs.Value.Size + currentFreeBlock.Size);
-                    tryConnectBlockRight = false;
+                    isUnmerged = false;
                 }
             }
-            //Try Connect the block.
-            if (tryConnectBlockRight)
+            // Merged with neither neighbour: the block is inserted between them on its own.
+            if (isUnmerged)
             {
                 if(lhs != null)
                 {
