@@ -36,7 +36,7 @@ namespace PdfiumLiteWPFExtensions
             }
 
             private bool _disposedValue;
-            private void Dispose(Boolean disposing)
+            private void Dispose(bool disposing)
             {
                 if(!_disposedValue)
                 {
